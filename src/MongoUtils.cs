@@ -17,6 +17,8 @@ namespace Prinetia.Mongo
             builder.Services.ConfigureBson();
             builder.Services.ConfigureRepositories();
             builder.Services.ConfigureMongoServices();
+            // The services and update expressions read the current user from the HTTP context.
+            builder.Services.AddHttpContextAccessor();
             // Keyed by plain string, so consumers must resolve with this exact key; the default
             // applies only when the configuration value is absent.
             builder.Services.AddKeyedSingleton("mongo__connection_string", builder.Configuration.GetValue<string>("mongo:connection_string") ?? "mongodb://localhost:27017");

@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Prinetia.Helpers;
 using Prinetia.Helpers.Extensions;
 using Prinetia.Mongo.Entities;
-using Prinetia.Mongo.Extensions;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Prinetia.Helpers;
 using Prinetia.Mongo.Entities;
-using Prinetia.Mongo.Extensions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 
