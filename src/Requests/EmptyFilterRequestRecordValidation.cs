@@ -7,7 +7,8 @@ public class EmptyFilterRequestRecordValidation<T> : AbstractValidator<EmptyFilt
 {
     public EmptyFilterRequestRecordValidation()
     {
-        // Requests with a null or empty Text fail validation with an empty message.
-        RuleFor(x => x.Text).NotEmpty().WithMessage("");
+        // Requests with a null or empty Text fail validation with an empty message; FluentValidation
+        // refuses an empty literal message, so it comes from a function.
+        RuleFor(x => x.Text).NotEmpty().WithMessage(_ => string.Empty);
     }
 }

@@ -135,10 +135,11 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IMongoService
         var count = await entities.Count().FirstOrDefaultAsync(cancellation);
         var response = new PageableResponse<TView>();
         response.Count = count?.Count ?? 0;
-        // Page is 1-based; Math.Max clamps page 0 or below to the first page. The skip still uses
-        // the raw quantity, so a non-positive quantity skips nothing or a negative amount while
-        // the limit falls back to 10. Example: page 3, quantity 20 skips 40 and takes 20.
-        response.Models = await ConvertToViewAggregate(entities.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
+        // Page is 1-based; Math.Max clamps page 0 or below to the first page. A non-positive
+        // quantity falls back to 10 for both the skip and the limit. Example: page 3, quantity 20
+        // skips 40 and takes 20.
+        quantity = quantity > 0 ? quantity : 10;
+        response.Models = await ConvertToViewAggregate(entities.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity)).ToListAsync(cancellation);
         return response;
     }
 
@@ -163,7 +164,8 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IMongoService
         var count = await entities.Count().FirstOrDefaultAsync(cancellation);
         var response = new PageableResponse<TView>();
         response.Count = count?.Count ?? 0;
-        response.Models = await ConvertToViewAggregate(entities.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
+        quantity = quantity > 0 ? quantity : 10;
+        response.Models = await ConvertToViewAggregate(entities.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity)).ToListAsync(cancellation);
         return response;
     }
 
