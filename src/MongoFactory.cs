@@ -13,9 +13,10 @@ using System.Threading.Tasks;
 
 namespace Prinetia.Mongo
 {
-    internal sealed class MongoFactory : IMongoFactory
+    internal sealed class MongoFactory : IMongoFactory, IDisposable
     {
         private readonly IServiceProvider _provider;
+        private readonly Lazy<MongoClient> _client;
         private readonly string _connection_string;
         private readonly string _database;
         public MongoFactory(IServiceProvider provider)
@@ -25,12 +26,18 @@ namespace Prinetia.Mongo
             // registered.
             _connection_string = provider.GetRequiredKeyedService<string>("mongo__connection_string");
             _database = provider.GetRequiredKeyedService<string>("mongo__database");
+            _client = new Lazy<MongoClient>(() => GetMongoClient(_provider));
         }
 
         public async Task<IMongoClient> CreateClient()
         {
-            // A new MongoClient with its own connection pool is built on every call.
-            return GetMongoClient(_provider);
+            // One MongoClient, with its connection pool, is built on the first call and shared after.
+            return _client.Value;
+        }
+
+        public void Dispose()
+        {
+            if (_client.IsValueCreated) _client.Value.Dispose();
         }
 
         public  async Task<IMongoCollection<T>> CreateCollection<T>()
@@ -50,7 +57,7 @@ namespace Prinetia.Mongo
         {
             IEnumerable<IEventSubscriber> subscribers = provider.GetServices<IEventSubscriber>();
             MongoClientSettings settings = MongoClientSettings.FromConnectionString(_connection_string);
-            // Up to 512 pooled connections per server for each client created here.
+            // Up to 512 pooled connections per server for the client created here.
             settings.MaxConnectionPoolSize = 512;
             // Reads go to secondaries when available, so a read right after a write may return
             // stale data.

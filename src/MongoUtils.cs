@@ -29,7 +29,7 @@ namespace Prinetia.Mongo
             var check = builder.Configuration.GetValue<string>("mongo:check") ?? "True";
             builder.Services.AddKeyedSingleton("mongo__check", check);
 
-            builder.Services.AddScoped<IMongoFactory, MongoFactory>();
+            builder.Services.AddSingleton<IMongoFactory, MongoFactory>();
 
             if (check.IsTrue())
             {

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Options;
 using Prinetia.Helpers;
+using Prinetia.Mongo.Abstractions;
 using Prinetia.Mongo.Example;
 
 namespace Prinetia.Mongo.Tests;
@@ -66,6 +67,10 @@ public sealed class ControllerTests : IDisposable
     {
         Assert.Equal("Healthy", await _client.GetStringAsync("/health"));
         Assert.Contains("mongo", HealthChecks(_app));
+        using (var first = _app.Services.CreateScope())
+        using (var second = _app.Services.CreateScope())
+            Assert.Same(await first.ServiceProvider.GetRequiredService<IMongoFactory>().CreateClient(),
+                await second.ServiceProvider.GetRequiredService<IMongoFactory>().CreateClient());
 
         using var closed = new ExampleApp($"mongodb://localhost:{Mongod.FreePort()}/?serverSelectionTimeoutMS=300");
         var response = await closed.CreateClient().GetAsync("/health");
