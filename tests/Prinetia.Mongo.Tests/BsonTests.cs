@@ -8,7 +8,7 @@ using Prinetia.Mongo.Requests;
 namespace Prinetia.Mongo.Tests;
 
 /// <summary>
-/// Jobs 13 and 14: the storage format and the BSON helpers, after ConfigureMongo's BSON set-up, with no server.
+/// The storage format and the BSON helpers, after ConfigureMongo's BSON set-up, with no server.
 /// </summary>
 public class BsonTests
 {

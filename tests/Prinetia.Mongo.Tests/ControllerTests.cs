@@ -11,7 +11,7 @@ using Prinetia.Mongo.Example;
 namespace Prinetia.Mongo.Tests;
 
 /// <summary>
-/// Jobs 1 to 9 and 15: the example web app's endpoints, against stubs/mongod.
+/// The example web app's endpoints, against stubs/mongod.
 /// </summary>
 [Collection("mongod")]
 public sealed class ControllerTests : IDisposable
@@ -174,7 +174,7 @@ public sealed class ControllerTests : IDisposable
     }
 
     [Fact]
-    public async Task View_controller_runs_every_job_and_reads_views()
+    public async Task View_controller_runs_every_endpoint_and_reads_views()
     {
         var views = new List<ProductView>();
         for (var i = 1; i <= 12; i++)

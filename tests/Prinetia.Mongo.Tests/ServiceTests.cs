@@ -16,7 +16,7 @@ namespace Prinetia.Mongo.Tests;
 public class Gadget : MongoEntity;
 
 /// <summary>
-/// Jobs 10 to 12: the services and the repository that ConfigureMongo registers, resolved from the example's host,
+/// The services and the repository that ConfigureMongo registers, resolved from the example's host,
 /// against stubs/mongod.
 /// </summary>
 [Collection("mongod")]
