@@ -4,26 +4,26 @@ using MongoDB.Driver;
 
 namespace Prinetia.Mongo.Healths;
 
-internal sealed class MongoHealthCheck(IMongoFactory context) : IHealthCheck
+internal sealed class MongoHealthCheck(IMongoFactory factory) : IHealthCheck
 {
-    private readonly IMongoFactory em = context;
-    public async Task<HealthCheckResult> CheckHealthAsync(HealthCheckContext health, CancellationToken cancellationToken = default)
+    private readonly IMongoFactory _factory = factory;
+    public async Task<HealthCheckResult> CheckHealthAsync(HealthCheckContext context, CancellationToken cancellationToken = default)
     {
         try
         {
             // Listing collection names forces a real round trip, so an unreachable server or bad
             // credentials surface here as an exception.
-            using var conn = await (await em.CreateDatabase()).ListCollectionNamesAsync(null, cancellationToken);
+            using var cursor = await (await _factory.CreateDatabase()).ListCollectionNamesAsync(null, cancellationToken);
             // Reading one element is enough to pull the first batch from the cursor; an empty
             // database still counts as reachable.
-            await conn.FirstOrDefaultAsync(cancellationToken);
+            await cursor.FirstOrDefaultAsync(cancellationToken);
             return HealthCheckResult.Healthy();
         }
         catch (Exception ex)
         {
             // Any failure reports the status configured on the registration rather than always
             // Unhealthy, keeping the exception for diagnostics.
-            return new HealthCheckResult(health.Registration.FailureStatus, null, ex);
+            return new HealthCheckResult(context.Registration.FailureStatus, null, ex);
         }
     }
 }

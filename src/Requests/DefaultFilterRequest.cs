@@ -10,11 +10,11 @@ public class DefaultFilterRequest<TEntity> : EmptyFilterRequest<TEntity> where T
 
     public override async Task<Expression<Func<TEntity, bool>>> ToExpression(IServiceProvider provider)
     {
-        var se = await base.ToExpression(provider);
+        var expression = await base.ToExpression(provider);
 
         // Status values are matched case-sensitively; null or any unknown value adds no condition.
         // "none-active" also matches records whose status is missing.
-        return se.And(Status switch
+        return expression.And(Status switch
         {
             "active" => x => x.Status == "ACTIVE",
             "inactive" => x => x.Status == "INACTIVE",

@@ -12,7 +12,7 @@ internal static class SerializationExtensions
     /// registered for the type, does not stop startup. The convention is still registered each
     /// time.
     /// </summary>
-    internal static void ConfigureBson(this IServiceCollection v)
+    internal static void ConfigureBson(this IServiceCollection services)
     {
         try
         {

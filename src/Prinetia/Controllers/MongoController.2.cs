@@ -177,14 +177,14 @@ namespace Prinetia.Controllers
             }
             Expression<Func<TEntity, bool>> filter = _service.GetFilterExpression(idOrCode);
             IUpdateExpression<TEntity> definition = await PrepareActionDefinition(request, await GetAction(request));
-            TEntity result_ = await _service.UpdateAsync(filter, definition, cancellation);
+            TEntity entity = await _service.UpdateAsync(filter, definition, cancellation);
             // A null result means no record matched the Id or Code, which is reported as 404.
-            if (result_ is null)
+            if (entity is null)
             {
                 return NotFound(new MessageResponse { Message = $"Không tìm thấy bản ghi với mã {idOrCode}" });
             }
-            await PostUpdateAsync(result_, cancellation);
-            await PostExecuteAsync("update", result_.Code, request);
+            await PostUpdateAsync(entity, cancellation);
+            await PostExecuteAsync("update", entity.Code, request);
             // Unlike create, a successful update returns an empty 200 body.
             return Ok();
         }
