@@ -41,14 +41,14 @@ namespace Prinetia.Mongo
         {
             var response = await CreateFluent(filter, sort);
             var results = await response.ToListAsync(cancellation);
-            return await Task.FromResult(results);
+            return results;
         }
 
         public async Task<List<T>> GetByExpression(FilterDefinition<T> filter, SortDefinition<T> sort = null, CancellationToken cancellation = default)
         {
             var response = await CreateFluent(filter, sort);
             var results = await response.ToListAsync(cancellation);
-            return await Task.FromResult(results);
+            return results;
         }
 
         public async Task<List<T>> GetPagingByExpression(int page, int quantity, Expression<Func<T, bool>> filter, SortDefinition<T> sort = null, CancellationToken cancellation = default)
@@ -58,7 +58,7 @@ namespace Prinetia.Mongo
             var skip = Math.Max(0, page - 1) * quantity;
             var response = await CreateFluent(filter, sort);
             var results = await response.Skip(skip).Limit(quantity).ToListAsync(cancellation);
-            return await Task.FromResult(results);
+            return results;
         }
         public async Task<List<T>> GetPagingByExpression(int page, int quantity, FilterDefinition<T> filter, SortDefinition<T> sort = null, CancellationToken cancellation = default)
         {
@@ -66,7 +66,7 @@ namespace Prinetia.Mongo
             var skip = Math.Max(0, page - 1) * quantity;
             var response = await CreateFluent(filter, sort);
             var results = await response.Skip(skip).Limit(quantity).ToListAsync(cancellation);
-            return await Task.FromResult(results);
+            return results;
         }
 
         /// <summary>
@@ -239,7 +239,6 @@ namespace Prinetia.Mongo
                 var writes = items
                     .Select(element => new { element, update = mapper.Invoke(element) })
                     .Select(v => new UpdateOneModel<T>(filter.Invoke(v.element), v.update) { IsUpsert = true } )
-                    .Cast<WriteModel<T>>()
                     .ToList();
 
                 await collection.BulkWriteAsync(writes, cancellationToken: cancellation);
@@ -259,7 +258,6 @@ namespace Prinetia.Mongo
                 var writes = items
                     .Select(element => new { element, update = mapper.Invoke(element) })
                     .Select(v => new UpdateOneModel<T>(filter.Invoke(v.element), v.update) { IsUpsert = false })
-                    .Cast<WriteModel<T>>()
                     .ToList();
 
                 await collection.BulkWriteAsync(writes, cancellationToken: cancellation);
@@ -279,7 +277,6 @@ namespace Prinetia.Mongo
                 var writes = items
                     .Select(element => new { element, update = mapper.Invoke(element) })
                     .Select(v => new UpdateManyModel<T>(filter.Invoke(v.element), v.update) { IsUpsert = false })
-                    .Cast<WriteModel<T>>()
                     .ToList();
 
                 await collection.BulkWriteAsync(writes, cancellationToken: cancellation);

@@ -211,7 +211,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IMongoService
         }
         if (sort is not null)
         {
-            aggregate = aggregate.Sort((SortDefinition<TEntity>)sort);
+            aggregate = aggregate.Sort(sort);
         }
         return aggregate;
     }

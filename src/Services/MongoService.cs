@@ -60,7 +60,7 @@ namespace Prinetia.Mongo.Services
 
             // Passing a null sort and position 1 takes the first match in the repository's own
             // order.
-            return await _repository.GetSingleByExpression(GetFilterExpression(value), (SortDefinition<TEntity>)null, 1, cancellation);
+            return await _repository.GetSingleByExpression(GetFilterExpression(value), null, 1, cancellation);
         }
 
         public async Task<List<TEntity>> GetByExpression(Expression<Func<TEntity, bool>> filter, ISortExpression<TEntity>? sort = null, CancellationToken cancellation = default)
